@@ -348,6 +348,9 @@ public sealed class GameInstaller
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 var tmp = dest + ".new";
                 File.Copy(Cached(f.Sha256), tmp, overwrite: true);
+                // The cache holds plain files, so the game's exe gets its execute bit back here.
+                if (f.Path == manifest.Exe && !OperatingSystem.IsWindows())
+                    File.SetUnixFileMode(tmp, File.GetUnixFileMode(tmp) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
                 // File.Move overwrites atomically on the same volume, so the new file is never
                 // seen half-written.
                 File.Move(tmp, dest, overwrite: true);
@@ -463,7 +466,7 @@ public sealed class GameInstaller
     }
 
     // Turns a picked folder into the game folder, or says in plain words why it can't be one.
-    public string? Resolve(string picked, out string? problem, bool exact = false)
+    public string? Resolve(string picked, out string? problem, bool exact = false, bool createIfMissing = false)
     {
         problem = null;
         string full;
@@ -491,7 +494,7 @@ public sealed class GameInstaller
             return null;
         }
         // Remembered so that a folder created only for the write test is removed again, and
-        // Resolve leaves no new folder behind.
+        // Resolve leaves no new folder behind unless createIfMissing asks it to stay.
         var existed = Directory.Exists(full);
         try
         {
@@ -506,7 +509,7 @@ public sealed class GameInstaller
         {
             problem = "Windows won't let the launcher write there. Pick a folder you own, such as one on another drive or in your user folder.";
         }
-        if (!existed)
+        if (!existed && (!createIfMissing || problem is not null))
             try { Directory.Delete(full); } catch (Exception) { }
         return problem is null ? full : null;
     }

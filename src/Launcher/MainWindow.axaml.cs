@@ -528,7 +528,7 @@ public partial class MainWindow : Window
         bool sure = await Dialogs.ConfirmAsync(this, "Uninstall Spinlock?",
             "This removes the game from " + installer.InstallDir + ". Your game settings, " +
             "controls and join key stay, so DOWNLOAD puts it back as it was. Files of your own in that folder are left alone.",
-            "UNINSTALL", destructive: true);
+            "UNINSTALL", danger: true);
         // Declining changes nothing.
         if (!sure)
             return;
