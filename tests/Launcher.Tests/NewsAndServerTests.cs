@@ -71,7 +71,7 @@ public class NewsAndServerTests
     {
         var game = Sandbox.Folder();
         var tampered = ServerLines.Encode("tampered.example").ToCharArray();
-        tampered[^3] = tampered[^3] == 'A' ? 'B' : 'A';
+        tampered[10] = tampered[10] == 'A' ? 'B' : 'A';
         Sandbox.Write(game, "servers.txt", string.Join('\n', "# the servers", "", "plain.example:8000", "host::9", "host:70000",
             "bare.example", "a:1:2:3", ServerLines.Encode("sealed.example:9000:9100"), new string(tampered)));
         var launcherList = Path.Combine(AppContext.BaseDirectory, "servers.txt");
