@@ -9,7 +9,7 @@ namespace Spinlock.Tests;
 
 public class InstallerTests
 {
-    static readonly Dictionary<string, string> Release1 = new()
+    internal static readonly Dictionary<string, string> Release1 = new()
     {
         ["Spinlock.exe"] = "#!/bin/sh\nexit 0\n", ["version.txt"] = "1.0", ["data/a.txt"] = "kept", ["data/old.txt"] = "old",
     };
@@ -17,7 +17,7 @@ public class InstallerTests
     static string Sha(string text) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
     /// <summary>Publishes the files as a release with the stand-in publisher and points the launcher at that feed.</summary>
-    static string Publish(Dictionary<string, string> files, string version)
+    internal static string Publish(Dictionary<string, string> files, string version)
     {
         var game = Sandbox.Folder();
         foreach (var (path, text) in files) Sandbox.Write(game, path, text);
@@ -27,7 +27,7 @@ public class InstallerTests
         return feed;
     }
 
-    static async Task Install(GameInstaller installer)
+    internal static async Task Install(GameInstaller installer)
     {
         var manifest = await installer.FetchManifestAsync(CancellationToken.None);
         Assert.NotNull(manifest);
@@ -35,7 +35,7 @@ public class InstallerTests
     }
 
     /// <summary>A new data folder, Release1 published and installed into a new game folder.</summary>
-    static async Task<(GameInstaller Installer, string Dir)> Installed()
+    internal static async Task<(GameInstaller Installer, string Dir)> Installed()
     {
         Sandbox.NewDataFolder();
         Publish(Release1, "1.0");

@@ -25,6 +25,31 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public async Task PlayButtonOffersWhatTheFeedAndTheFolderCallFor()
+    {
+        async Task Expect(string button, string status)
+        {
+            var window = new MainWindow();
+            window.Show();
+            for (var wait = 0; wait < 100 && ((string)window.PlayButton.Content! != button || window.StatusText.Text != status); wait++)
+                await Task.Delay(50);
+            Assert.Equal((button, status), ((string)window.PlayButton.Content!, window.StatusText.Text));
+            window.Close();
+        }
+        var (_, dir) = await InstallerTests.Installed();
+        await Expect("PLAY", "Enter your join key to play online.");
+
+        var feed = InstallerTests.Publish(new(InstallerTests.Release1) { ["version.txt"] = "2.0" }, "2.0");
+        await Expect("UPDATE", "Version 2.0 is out. Download: under 1 MB.");
+        await InstallerTests.Install(new GameInstaller(false));
+        File.Delete(Path.Combine(dir, "data/a.txt"));
+        await Expect("REPAIR", "Some game files are missing or damaged. Download: under 1 MB.");
+
+        File.WriteAllText(Path.Combine(feed, "release.json"), "{}");
+        await Expect("PLAY", "The update list isn't signed (or is damaged). Nothing was downloaded. You can still play this version.");
+    }
+
+    [AvaloniaFact]
     public void JoinKeyBoxRefusesABadKeyAndShowsAGoodOneMasked()
     {
         Sandbox.NewDataFolder();
