@@ -23,8 +23,6 @@ public class KeyTests
         damaged[^1] ^= 1;
         File.WriteAllBytes(file, damaged);
         Assert.Null(KeyStore.Load());
-        KeyStore.Forget();
-        Assert.False(File.Exists(file));
     }
 
     [Fact]

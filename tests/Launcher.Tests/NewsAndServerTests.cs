@@ -97,10 +97,8 @@ public class NewsAndServerTests
             Assert.StartsWith("SPINLOCK STATUS?", Encoding.ASCII.GetString(question.Buffer));
             await server.SendAsync(Encoding.UTF8.GetBytes("""{"name":"Arena","players":3,"capacity":8,"timeLeft":90.5}"""), question.RemoteEndPoint);
         });
-        var port = (IPEndPoint endPoint) => endPoint.Port;
-        var answers = await ServerQuery.AskAsync(
-            [("127.0.0.1", 1, port((IPEndPoint)server.Client.LocalEndPoint!)), ("127.0.0.1", 2, port((IPEndPoint)silent.Client.LocalEndPoint!))],
-            TimeSpan.FromMilliseconds(700));
+        static int Port(UdpClient peer) => ((IPEndPoint)peer.Client.LocalEndPoint!).Port;
+        var answers = await ServerQuery.AskAsync([("127.0.0.1", 1, Port(server)), ("127.0.0.1", 2, Port(silent))], TimeSpan.FromMilliseconds(700));
         await answering;
         Assert.Equal(("Arena", 3, 8, 90.5f), (answers[0].Status.Name, answers[0].Status.Players, answers[0].Status.Capacity, answers[0].Status.TimeLeft));
         Assert.Equal(2, answers[1].Port);
