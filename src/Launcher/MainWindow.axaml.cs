@@ -327,10 +327,10 @@ public partial class MainWindow : Window
         {
             StatusText.Text = "Checking for updates…";
             UpdateInfo update = await updater.CheckAsync();
-            // A null result means there is no newer release.
+            // A null result means there is no newer release, and the game's own status comes back.
             if (update == null)
             {
-                StatusText.Text = "Up to date.";
+                ShowReady();
                 return;
             }
 

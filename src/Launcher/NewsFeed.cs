@@ -213,7 +213,7 @@ public static class NewsFeed
         var source = Source;
         if (File.Exists(source))
         {
-            var folder = Path.GetFullPath(Path.GetDirectoryName(source)!);
+            var folder = Path.GetDirectoryName(Path.GetFullPath(source))!;
             var resolved = Path.GetFullPath(Path.Combine(folder, path));
             // The appended separator stops a sibling folder from passing the prefix test. For
             // example, "C:\news2\a.png" does not start with "C:\news\".

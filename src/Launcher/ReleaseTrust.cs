@@ -97,9 +97,10 @@ public static class ReleaseTrust
     public static int Compare(string a, string b)
     {
         // Missing parts count as "0", so "1.0" equals "1". "1.10" ranks above "1.9" because 10 >
-        // 9. "1.0-beta" ranks above "1.0" because "beta" is compared ordinally with "0".
-        var left = a.Split('.', '-', '+');
-        var right = b.Split('.', '-', '+');
+        // 9. The first "-" becomes a part of its own, which ranks ordinally below "0" and any word,
+        // so "1.0-beta" ranks below "1.0" and "1.0.1".
+        var left = string.Join(".-.", a.Split('-', 2)).Split('.', '+');
+        var right = string.Join(".-.", b.Split('-', 2)).Split('.', '+');
         for (var i = 0; i < Math.Max(left.Length, right.Length); i++)
         {
             var x = i < left.Length ? left[i] : "0";

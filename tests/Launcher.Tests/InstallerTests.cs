@@ -134,6 +134,8 @@ public class InstallerTests
             Assert.False(File.Exists(Path.Combine(data, "Spinlock Launcher", "trust.json")));
         }
 
+        Publish(Release1, "2.0-beta");
+        Assert.NotNull(await new GameInstaller(false).FetchManifestAsync(CancellationToken.None));
         Publish(Release1, "2.0");
         Assert.NotNull(await new GameInstaller(false).FetchManifestAsync(CancellationToken.None));
         Publish(Release1, "1.9");
@@ -243,7 +245,8 @@ public class InstallerTests
     {
         Assert.Equal(0, ReleaseTrust.Compare("1.0", "1"));
         Assert.True(ReleaseTrust.Compare("1.10", "1.9") > 0);
-        Assert.True(ReleaseTrust.Compare("1.0-beta", "1.0") > 0);
+        Assert.True(ReleaseTrust.Compare("1.0-beta", "1.0") < 0);
+        Assert.True(ReleaseTrust.Compare("1.0-beta", "1.0.1") < 0);
         Assert.True(ReleaseTrust.Compare("2.0", "10.0") < 0);
         Assert.True(ReleaseTrust.Compare("1.a", "1.b") < 0);
     }
