@@ -68,7 +68,7 @@ public static class Dialogs
             // The picker opens in the current folder if it exists, else in its parent if that
             // exists, else with no suggested location.
             var start = Directory.Exists(chosen) ? dialog.StorageProvider.TryGetFolderFromPathAsync(chosen!)
-                     : Path.GetDirectoryName(chosen!) is { } parent && Directory.Exists(parent) ? dialog.StorageProvider.TryGetFolderFromPathAsync(parent!)
+                     : Path.GetDirectoryName(chosen!) is { } parent && Directory.Exists(parent) ? dialog.StorageProvider.TryGetFolderFromPathAsync(parent)
                      : Task.FromResult<IStorageFolder?>(null);
 
             var picked = await dialog.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions

@@ -95,7 +95,7 @@ public sealed class GameInstaller
         // build can be pointed at another feed without rebuilding it.
         var feed = Environment.GetEnvironmentVariable("SPINLOCK_GAME_FEED");
         if (string.IsNullOrWhiteSpace(feed))
-            feed = typeof(GameInstaller).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+            feed = typeof(GameInstaller).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                 .FirstOrDefault(a => a.Key is "GameFeed")?.Value;
         // A feed that is neither https nor an existing local folder, such as http or a missing
         // path, leaves Feed null, and FetchManifestAsync then returns null without reading

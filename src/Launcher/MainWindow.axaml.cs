@@ -492,7 +492,7 @@ public partial class MainWindow : Window
         WindowState = WindowState.Minimized;
     }
 
-    async System.Threading.Tasks.Task MoveGameAsync()
+    async Task MoveGameAsync()
     {
         string folder = await Dialogs.ChooseFolderAsync(this, installer, "Move Spinlock", "MOVE", installer.InstallDir, Dialogs.FreeSpace);
         // A cancelled dialog or the same folder does nothing; the paths are compared as in
@@ -521,7 +521,7 @@ public partial class MainWindow : Window
         await AfterFolderChangeAsync(outcome);
     }
 
-    async System.Threading.Tasks.Task UninstallGameAsync()
+    async Task UninstallGameAsync()
     {
         // It takes the game off this machine, and getting it onto one again takes a
         // full download, so it is said plainly.
@@ -549,7 +549,7 @@ public partial class MainWindow : Window
         await AfterFolderChangeAsync(outcome);
     }
 
-    async System.Threading.Tasks.Task AfterFolderChangeAsync(string outcome)
+    async Task AfterFolderChangeAsync(string outcome)
     {
         // Cleared first, so the ShowReady calls below rebuild the normal button rather than the
         // busy label.

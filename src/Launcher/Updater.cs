@@ -30,7 +30,7 @@ public sealed class Updater
         var feed = Environment.GetEnvironmentVariable("SPINLOCK_UPDATE_FEED");
         if (string.IsNullOrWhiteSpace(feed))
         {
-            feed = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+            feed = Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>()
                 .FirstOrDefault(a => a.Key == "UpdateFeed")?.Value;
         }
         Feed = string.IsNullOrWhiteSpace(feed) ? null : feed;
