@@ -185,7 +185,7 @@ public sealed class GameInstaller
                 await CopyCappedAsync(stream, buffer, MaxManifestBytes, cancel);
             // Parse is given InstallDir so it can check that every path stays inside the folder
             // the files will actually go in.
-            var manifest = Parse(ReleaseTrust.Unwrap(buffer.ToArray(), "spinlock-game-manifest"), InstallDir);
+            var manifest = Parse(ReleaseTrust.Unwrap(buffer.ToArray(), ReleaseTrust.GameKind), InstallDir);
             // This has to hold for an empty folder too, when there's nothing installed to
             // check it against.
             ReleaseTrust.CheckGameVersion(manifest.Version);
@@ -224,7 +224,7 @@ public sealed class GameInstaller
         var exe = root.GetProperty("exe").GetString() ?? "";
         // The exe name is fixed because IsRunning looks for Spinlock.exe in the install folder, so
         // any other name is refused.
-        if (!VersionText.IsMatch(version) || exe != "Spinlock.exe")
+        if (!VersionText.IsMatch(version) || exe != GameFolder.ExeName)
             throw new InvalidDataException("Bad version or exe in the game manifest.");
 
         // The trailing separator keeps a sibling such as C:\Games\SpinlockX from passing a prefix
@@ -692,7 +692,7 @@ public sealed class GameInstaller
     public bool IsRunning()
     {
         // The exe name is fixed, matching the only name Parse accepts.
-        var exe = Path.GetFullPath(Path.Combine(InstallDir, "Spinlock.exe"));
+        var exe = Path.GetFullPath(Path.Combine(InstallDir, GameFolder.ExeName));
         // GetProcessesByName matches names only, so each candidate's path is compared too.
         var expected = Path.GetFileNameWithoutExtension(exe);
         foreach (var p in Process.GetProcessesByName(expected))
