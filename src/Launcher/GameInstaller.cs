@@ -229,7 +229,7 @@ public sealed class GameInstaller
 
         // The trailing separator keeps a sibling such as C:\Games\SpinlockX from passing a prefix
         // test meant for C:\Games\Spinlock.
-        var root2 = Path.GetFullPath(installDir) + Path.DirectorySeparatorChar;
+        var folder = Path.GetFullPath(installDir) + Path.DirectorySeparatorChar;
         // Case-insensitive, as Windows paths are, so Data/a.bin and data/A.bin count as the same
         // file and the second is refused as a duplicate.
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -249,10 +249,10 @@ public sealed class GameInstaller
                 || !Hash.IsMatch(sha) || size is < 0 or > MaxFileBytes || !seen.Add(path))
                 throw new InvalidDataException("Bad file entry in the game manifest: " + path);
             // A second check on the resolved path: whatever the pattern and segment tests let
-            // through, anything GetFullPath places outside root2 is refused. Example: with root2
-            // C:\Games\Spinlock\, bin/game.dll resolves to C:\Games\Spinlock\bin\game.dll and
+            // through, anything GetFullPath places outside the folder is refused. Example: with the
+            // folder C:\Games\Spinlock\, bin/game.dll resolves to C:\Games\Spinlock\bin\game.dll and
             // passes.
-            if (!Path.GetFullPath(Path.Combine(root2, path)).StartsWith(root2, StringComparison.OrdinalIgnoreCase))
+            if (!Path.GetFullPath(Path.Combine(folder, path)).StartsWith(folder, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("A file in the game manifest points outside the game folder: " + path);
             files.Add(new GameFile(path, size, sha, packed));
         }
@@ -569,12 +569,12 @@ public sealed class GameInstaller
             {
                 foreach (var f in files)
                 {
-                    var from1 = Path.Combine(from, f.Replace('/', Path.DirectorySeparatorChar));
+                    var source = Path.Combine(from, f.Replace('/', Path.DirectorySeparatorChar));
                     var to = Path.Combine(dir, f.Replace('/', Path.DirectorySeparatorChar));
-                    var size = new FileInfo(from1).Length;
+                    var size = new FileInfo(source).Length;
                     Directory.CreateDirectory(Path.GetDirectoryName(to)!);
                     // Overwrite replaces a file of the same name already in dir.
-                    File.Move(from1, to, overwrite: true);
+                    File.Move(source, to, overwrite: true);
                     done.Add(f);
                     progress.Report((copied += size, total));
                 }

@@ -170,10 +170,10 @@ public partial class MainWindow : Window
     {
         // Velopack's version once the launcher is installed, the assembly's when a
         // stand-in folder is what's being run.
-        string dev = updater.Version ?? (System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) + " (development)");
+        string version = updater.Version ?? (System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) + " (development)");
         // An installed launcher shows only its version; a development run also shows the game
         // folder in use, or "no game found".
-        VersionText.Text = updater.IsInstalled ? "Version " + dev : "Version " + dev + "  ·  " + (gameFolder ?? "no game found");
+        VersionText.Text = updater.IsInstalled ? "Version " + version : "Version " + version + "  ·  " + (gameFolder ?? "no game found");
         // Falls back to "not installed" when GameFolder.Version yields null.
         LocalVersion.Text = "Local Version: " + (GameFolder.Version(gameFolder) ?? "not installed");
     }
