@@ -69,9 +69,9 @@ public sealed class GameInstaller
     private static readonly Regex Hash = new("^[0-9a-f]{64}$", RegexOptions.CultureInvariant);
     // Relative paths only, in a small set of characters.
     private static readonly Regex RelativePath = new(@"^[A-Za-z0-9 _.()+-]+(/[A-Za-z0-9 _.()+-]+)*$", RegexOptions.CultureInvariant);
-    // .download holds the downloaded files, named by their hash, until they're put in place.
     private const string Record = "install.json";
     /// <summary>
+    /// .download holds the downloaded files, named by their hash, until they're put in place.
     /// Parse refuses any manifest path starting with this name, so a release can't write into the
     /// cache it is installed from.
     /// </summary>
